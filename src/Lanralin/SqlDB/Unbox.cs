@@ -39,7 +39,7 @@ namespace Lanralin.SqlDB
 			// Reached for any T outside the eight supported types, including nullable types.
 			throw new Exception("bad cast");
 		}
-		public static string asStr(object o, string nullval = null)
+		public static string asStr(this object o, string nullval = null)
 		{
 			if (o == null) return nullval;
 			if (o is string) return (string)o;
@@ -49,7 +49,7 @@ namespace Lanralin.SqlDB
 		/// Null maps to int.MinValue by default, so a real int.MinValue cannot be told apart from a
 		/// database NULL. Strings parse with the current culture.
 		/// </summary>
-		public static int asInt(object o, int nullval = int.MinValue)
+		public static int asInt(this object o, int nullval = int.MinValue)
 		{
 			if (o == null) return nullval;
 			if (o is int) return (int)o;
@@ -73,21 +73,21 @@ namespace Lanralin.SqlDB
 			if (o is bool) return (bool)o;
 			return Convert.ToBoolean(o);
 		}
-		public static double asDbl(object o, double nullval = Double.MinValue)
+		public static double asDbl(this object o, double nullval = Double.MinValue)
 		{
 			if (o == null) return nullval;
 			if (o is double) return (double)o;
 			if (o is string) return double.Parse((string)o);
 			return Convert.ToDouble(o);
 		}
-		public static decimal asDec(object o, decimal nullval = decimal.MinValue)
+		public static decimal asDec(this object o, decimal nullval = decimal.MinValue)
 		{
 			if (o == null) return nullval;
 			if (o is decimal) return (decimal)o;
 			if (o is string) return decimal.Parse((string)o);
 			return Convert.ToDecimal(o);
 		}
-		public static DateTime asDT(object o, DateTime nullval = default(DateTime))
+		public static DateTime asDT(this object o, DateTime nullval = default(DateTime))
 		{
 			if (o == null) return nullval;
 			if (o is DateTime) return (DateTime)o;
