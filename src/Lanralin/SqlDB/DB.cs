@@ -149,7 +149,7 @@ namespace Lanralin.SqlDB
 			{
 				SqlParameter p=cmd.Parameters.AddWithValue(name, ((val == null) ? (Object)DBNull.Value : val));
 				// XElement has no direct SqlDbType mapping, so it is sent as nvarchar text.
-				if (val != null && val is XElement) p.SqlDbType = SqlDbType.NVarChar;
+				if (val != null && val is XElement) { p.SqlDbType = SqlDbType.NVarChar; p.Value = val.ToString(); }
 			}
 			return this;
 		}
