@@ -274,6 +274,7 @@ namespace Lanralin.SqlDB
 		public int run(string proc)
 		{
 			Parm("@returnvalue", 0);
+			cmd.Parameters["@returnvalue"].Direction = ParameterDirection.InputOutput;
 			go("exec @returnvalue=" + proc);
 			return (int)this["@returnvalue"];
 		}
