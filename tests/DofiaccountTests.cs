@@ -57,6 +57,8 @@ public class DofiaccountTests
         Assert.True(requeue);
         var again = Entry("update", 7, 200, "order", "reque", 1);
         Assert.Equal("fail treat requeue 200", Assert.Throws<E>(() => a.ProcessMonitor(again, out requeue)).Message);
+        Assert.Null(Apply(a, Entry("update", 8, 200, "order", "StatusZ", "purged")));
+        Assert.Equal(0, a.orders.Count);
     }
 
     [Fact]
@@ -69,6 +71,11 @@ public class DofiaccountTests
         Assert.Equal(1, a.balances.Count);
         Assert.Null(Apply(a, Balance(3, "Value", 1m)));
         Assert.Null(Apply(a, Balance(9, "LedgerCode", "x")));
+
+        var keyless = new dofiaccount(2, "k", "USD");
+        var first = Apply(keyless, Balance(3, "Value", 5m));
+        Assert.Same(first, Apply(keyless, Balance(4, "Value", 7m)));
+        Assert.Equal(1, keyless.balances.Count);
 
         Assert.NotNull(Apply(a, new RecordMonitor("account", "update", 10, new Dictionary<string, object> { { "Equity", 100.5 }, { "Time", DateTime.Now } })));
         Assert.Equal(100.5, a.CalcData["equity"]);

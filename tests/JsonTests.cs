@@ -35,6 +35,13 @@ public class JsonTests
     }
 
     [Fact]
+    public void AllowedTradeValsParsesItsOwnType()
+    {
+        allowedtradevals back = allowedtradevals.Parse(new allowedtradevals { maxval = 1, minpct = 2, maxpct = 3, derivorderamount = 4, derivorderamountx = null });
+        Assert.Equal(new decimal?[] { 1, 2, 3, 4, null }, new[] { back.maxval, back.minpct, back.maxpct, back.derivorderamount, back.derivorderamountx });
+    }
+
+    [Fact]
     public void RecordMonitorTimeInfoIndexerAndAccount()
     {
         var t = new DateTime(2026, 1, 1);

@@ -62,6 +62,23 @@ public class TableTests
     }
 
     [Fact]
+    public void CloneSchemaCarriesKeyAndIndexes()
+    {
+        var t = pelvovel.torendb.NewEntryTable().CloneSchema();
+        var e = t.NewRecord();
+        e["Id"] = 4L;
+        t.Add(e);
+        Assert.Same(e, t[4L]);
+
+        var b = pelvovel.torendb.NewBalanceTable().CloneSchema();
+        var r = b.NewRecord();
+        r["LedgerCode"] = "b"; r["AssetId"] = 5;
+        b.Add(r);
+        Assert.Same(r, b["LedgerCode_AssetId", "b", 5]);
+        Assert.Same(r, b.MultiKey("AssetId", 5).Single());
+    }
+
+    [Fact]
     public void NullSentinelsOfRecordAndERecord()
     {
         var r = new Record(F("qty", "s", "x"), new object[3]);
@@ -91,10 +108,14 @@ public class TableTests
         Assert.Equal("1", e.getField("f.a"));
         Assert.Equal("2", e.getField("F.B"));
         Assert.Null(e.getField("f.c"));
+        e.SetField("f.a", 3);
+        e.SetField("f.A", 4);
+        Assert.Equal("4", e.getField("f.a"));
+        Assert.Equal("2", e.getField("f.b"));
         try
         {
             ERecord.DBFields = new HashSet<string> { "f" };
-            Assert.Equal("1", e.getField("f.a"));
+            Assert.Equal("4", e.getField("f.a"));
             Assert.Null(e.getField("g"));
             Assert.Null(e.getField("g.a"));
             Assert.Equal("unknown action field 'g'", Assert.Throws<E>(() => e.SetField("g.a", 1)).Message);

@@ -165,7 +165,7 @@ namespace pelvovel {
                 return null;
             }
             
-            // A purged update for an unknown entry is not re-queued.
+            // A purged update for an unknown entry is not re-queued; it is ignored.
             purged = mm.ValuesI["statusz"].To<string>() == "purged";
 
             if (mm.Operation == "new") {
@@ -188,6 +188,7 @@ namespace pelvovel {
                 reEnqueue = true;
                 return null;
             }
+            if (r == null) return null;
             
 
             Logger.WriteInfo("!account:{0} processes {1} , entry={2}/{3}", this.Id, mm, eid, entryKind);

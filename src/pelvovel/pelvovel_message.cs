@@ -182,12 +182,9 @@ namespace pelvovel
         public decimal? derivorderamountx;
 
 
-        /// <summary>
-        /// Parses as calcresponse, so the limit fields here are not filled.
-        /// </summary>
-        public new static calcresponse Parse(string s)
+        public new static allowedtradevals Parse(string s)
         {
-            return json.ToObject<calcresponse>(s);
+            return json.ToObject<allowedtradevals>(s);
         }
     }
     

@@ -152,8 +152,7 @@ namespace Lanralin.SqlDB
 
                 var v = this[fld];
                 // The sub-field value is read back from the text between <s> and </s> of the
-                // field's string form. The pattern is greedy, so when a tag repeats the match runs
-                // from the first open tag to the last close tag.
+                // field's string form.
                 if (v != null && v.ToString() == (rx)(rx_i)$@"<{subFld}>(.+)<\/{subFld}>")
                     return rx.D1;
 
@@ -180,12 +179,12 @@ namespace Lanralin.SqlDB
 
             if (subFld != "")
             {
-                // Each write appends a new <s>value</s> pair and never replaces an earlier one, so
-                // repeated writes to one sub-field pile up in the field.
+                // A write replaces the sub-field's <s>value</s> pair, or appends one; the field's
+                // other sub-fields stay.
                 val = string.Format("<{0}>{1}</{0}>", subFld, val);
 
                 if (this[fld] != null)
-                    val = this[fld].ToString() + val;
+                    val = this[fld].ToString() == (rx)(rx_i)$@"(?s)^(.*?)<{subFld}>.*?<\/{subFld}>(.*)$" ? rx.D1 + val + rx.D2 : this[fld].ToString() + val;
             }
             this[fld] = val;
         }

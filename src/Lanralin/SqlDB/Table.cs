@@ -46,7 +46,7 @@ namespace Lanralin.SqlDB
 				recidx = recs.Count - 1;
 			}
 			// The first null or duplicate key drops the primary key for good. From then on the key
-			// index is empty and Has returns false. That record also skips the named indexes.
+			// index is empty and Has returns false. That record still enters the named indexes.
 			if (primekeyField != null)
 			{
 				var key = r[primekeyField];
@@ -54,7 +54,6 @@ namespace Lanralin.SqlDB
 				{
 					primekeyField = null;
 					index = new ConcurrentDictionary<object, int>();
-					return;
 				}
 				else
 				if (index.TryAdd(key, recidx) == false) throw (E)("failed to ("+key+","+recidx+") to index");
@@ -253,14 +252,16 @@ namespace Lanralin.SqlDB
 		}
 
 		/// <summary>
-		/// Copies fields, key and index definitions but no records. The new table's indexes
-		/// dictionaries stay empty, so the copied definitions are never applied on Add.
+		/// Copies fields, key and index definitions but no records; the indexes are built as records
+		/// are added.
 		/// </summary>
 		public Table CloneSchema()
 		{
 			Table t = new Table(fields, primekeyField);
-			t.indexesMeta=CloneIndexMeta(t.indexesMeta);
-			t.nuindexesMeta=CloneIndexMeta(t.nuindexesMeta);
+			t.indexesMeta=CloneIndexMeta(indexesMeta);
+			t.nuindexesMeta=CloneIndexMeta(nuindexesMeta);
+			foreach (string name in t.indexesMeta.Keys) t.indexes[name] = new ConcurrentDictionary<string, Record>();
+			foreach (string name in t.nuindexesMeta.Keys) t.nuindexes[name] = new ConcurrentDictionary<string, List<Record>>();
 			return t;
 		}
 		private Dictionary<string, List<string>> CloneIndexMeta(Dictionary<string, List<string>> meta)
