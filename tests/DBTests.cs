@@ -69,7 +69,8 @@ public class DBTests
             db.ID(1).Parm("Doc", new XElement("a", new XAttribute("b", 1)));
             db["Id"] = 2;
             Assert.Equal("insert into p1 values ('2', '<a b=\"1\" />')", db.Sql("insert into p1 values (@ID, @Doc)").ToString());
-            Assert.Equal(new Dictionary<string, object> { { "ID", 2 }, { "Doc", new XElement("a").ToString() } }.Keys, DB.SqlParametersToDict(db).Keys);
+            Assert.Equal(new[] { "ID", "Doc" }, DB.SqlParametersToDict(db).Keys);
+            Assert.Equal(2, DB.SqlParametersToDict(db)["id"]);
             db.go();
             Assert.Equal(2, (int)db["@ID"]);
             db.Clear();

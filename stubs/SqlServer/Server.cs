@@ -60,15 +60,25 @@ class Session
             while ((msg = Tds.Read(net, out byte type, out _)) != null)
             {
                 var w = new BinaryWriter(new MemoryStream());
-                switch (type)
+                try
                 {
-                    case Tds.PreLogin: PreLogin(w); break;
-                    case Tds.Login7: Login(msg, w); break;
-                    case Tds.SqlBatch: Batch(msg, w); break;
-                    case Tds.Rpc: Rpc(msg, w); break;
-                    case Tds.TransactionManager: Transaction(msg, w); break;
-                    case Tds.Attention: w.Done(0xFD, Tds.DoneAttention, -1); break;
-                    default: throw new NotSupportedException("TDS message type " + type);
+                    switch (type)
+                    {
+                        case Tds.PreLogin: PreLogin(w); break;
+                        case Tds.Login7: Login(msg, w); break;
+                        case Tds.SqlBatch: Batch(msg, w); break;
+                        case Tds.Rpc: Rpc(msg, w); break;
+                        case Tds.TransactionManager: Transaction(msg, w); break;
+                        case Tds.Attention: w.Done(0xFD, Tds.DoneAttention, -1); break;
+                        default: throw new NotSupportedException("TDS message type " + type);
+                    }
+                }
+                catch (Exception ex) when (!(ex is IOException))
+                {
+                    // What this stand-in does not serve is answered with an error, not a dropped connection.
+                    w = new BinaryWriter(new MemoryStream());
+                    w.Error(ex.Message);
+                    w.Done(0xFD, Tds.DoneError, -1);
                 }
                 Tds.Send(net, Tds.Reply, ((MemoryStream)w.BaseStream).ToArray(), packetSize);
             }
