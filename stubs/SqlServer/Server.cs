@@ -220,12 +220,9 @@ class Session
 
     long Define(Match m, string kind)
     {
-        var cmd = Command("INSERT OR REPLACE INTO __routines(name, kind, params, body) VALUES (@name, @kind, @params, @body)");
-        cmd.Parameters.AddWithValue("@name", Name(m.Groups[1].Value));
-        cmd.Parameters.AddWithValue("@kind", kind);
-        cmd.Parameters.AddWithValue("@params", string.Join(",", Regex.Matches(m.Groups[2].Value, @"@\w+").Select(p => p.Value)));
-        cmd.Parameters.AddWithValue("@body", m.Groups[3].Value);
-        cmd.ExecuteNonQuery();
+        Command("INSERT OR REPLACE INTO __routines(name, kind, params, body) VALUES (@name, @kind, @params, @body)", new Dictionary<string, object> {
+            { "@name", Name(m.Groups[1].Value) }, { "@kind", kind }, { "@body", m.Groups[3].Value },
+            { "@params", string.Join(",", Regex.Matches(m.Groups[2].Value, @"@\w+").Select(p => p.Value)) } }).ExecuteNonQuery();
         return -1;
     }
 
@@ -337,7 +334,6 @@ class Session
 
     string DeclaredType(string table, string column)
     {
-        using var r = Command("SELECT type FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", new Dictionary<string, object> { { "@t", table }, { "@c", column } }).ExecuteReader();
-        return r.Read() ? r.GetString(0) : null;
+        return Command("SELECT type FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", new Dictionary<string, object> { { "@t", table }, { "@c", column } }).ExecuteScalar() as string;
     }
 }
