@@ -109,7 +109,9 @@ public class DBTests
             db.BeginTran();
             Assert.Equal("transaction recursion", Assert.Throws<Exception>(() => db.BeginTran()).Message);
             db.go("insert into u1 values (100)");
+            Assert.Equal(1, (int)db.go("select Id from u1 order by Id"));
             db.Commit();
+            Assert.Equal(4, db.Table.Count);
             db.BeginTran();
             db.go("insert into u1 values (200)");
             db.Rollback();

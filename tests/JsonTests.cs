@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
 using fastJSON;
 using Lanralin;
 using pelvovel;
@@ -74,5 +77,14 @@ public class JsonTests
         var s = w.ToString();
         foreach (var line in new[] { "INFO i 1", "WARNING w 2", "ERROR e 3", "VERBOSE v 4", "EXCEPTION System.Exception: boom" })
             Assert.Contains(line, s);
+    }
+
+    [Fact]
+    public void GetOperationsTakeOnlyQueryStringValues()
+    {
+        var query = new QueryStringConverter();
+        foreach (var m in typeof(ITrade).GetMethods().Concat(typeof(IAction).GetMethods()).Where(m => m.IsDefined(typeof(WebGetAttribute), false)))
+            foreach (var p in m.GetParameters())
+                Assert.True(query.CanConvert(p.ParameterType), m.Name + "(" + p.Name + ")");
     }
 }

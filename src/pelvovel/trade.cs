@@ -53,10 +53,9 @@ namespace pelvovel
         string OnNotify(string sid);
 
         /// <summary>
-        /// The tokens array is a parameter of a WebGet operation, so it has to be passed in the
-        /// query string.
+        /// A query string cannot carry the tokens array, so it is posted as the JSON body.
         /// </summary>
-        [OperationContract, WebGet(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+        [OperationContract, WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
         string OnMultipleNotify(string[] tokens);
 
         [OperationContract, WebGet(ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]

@@ -96,6 +96,9 @@ namespace Lanralin.SqlDB
 		}
 		public void Commit()
 		{
+			// A connection with an active reader cannot commit, so the rest of the result set is
+			// buffered first.
+			if (reader != null) ForceReadAllRecs();
 			transaction.Commit();
 			cmd.Transaction = transaction = null;
 		}

@@ -44,21 +44,21 @@ namespace Lanralin.SqlDB
 			{
 				recs.Add(r);
 				recidx = recs.Count - 1;
-			}
-			// The first null or duplicate key drops the primary key for good. From then on the key
-			// index is empty and Has returns false. That record still enters the named indexes.
-			if (primekeyField != null)
-			{
-				var key = r[primekeyField];
-				if (key == null || index.ContainsKey(key))
+				// The first null or duplicate key drops the primary key for good. From then on the key
+				// index is empty and Has returns false. That record still enters the named indexes.
+				if (primekeyField != null)
 				{
-					primekeyField = null;
-					index = new ConcurrentDictionary<object, int>();
+					var key = r[primekeyField];
+					if (key == null || index.ContainsKey(key))
+					{
+						primekeyField = null;
+						index = new ConcurrentDictionary<object, int>();
+					}
+					else
+					if (index.TryAdd(key, recidx) == false) throw (E)("failed to ("+key+","+recidx+") to index");
 				}
-				else
-				if (index.TryAdd(key, recidx) == false) throw (E)("failed to ("+key+","+recidx+") to index");
+				if (UpdIndexes) AddRecToAllIndexes(r);
 			}
-			if (UpdIndexes) AddRecToAllIndexes(r);
 		}
 		public Record[] ToArray()
 		{
@@ -131,8 +131,7 @@ namespace Lanralin.SqlDB
 		{
 			string key = MakeKey(r, keys);
 			if (key == null) return;
-			// TryAdd then index is not atomic; two threads adding the first record for one key can
-			// lose one list.
+			// Add holds tableLocker, so no two threads add to one list at once.
 			idx.TryAdd(key, new List<Record>());
 			idx[key].Add(r);
 		}
