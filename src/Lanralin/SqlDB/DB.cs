@@ -215,8 +215,6 @@ namespace Lanralin.SqlDB
 			records = null;
 			fields = null;
 
-			// The result is discarded; the call has no other effect.
-			ToString();
 			string sqltmp=cmd.CommandText;
 			// Quoted literals are removed first so an '@' inside a string literal does not count
 			// as a parameter.
@@ -240,12 +238,12 @@ namespace Lanralin.SqlDB
 			if (recsAffected >= 0 && reader.FieldCount== 0)
 			{
 				CloseReader();
-				return (DBobject)recsAffected;
+				return recsAffected;
 			}
 			int n=reader.FieldCount;
 			// Column names are matched case-insensitively. A duplicate column name in the result
 			// throws from Add.
-			fields = new Dictionary<string, int>(103, (IEqualityComparer<string>)StringComparer.InvariantCultureIgnoreCase);
+			fields = new Dictionary<string, int>(103, StringComparer.InvariantCultureIgnoreCase);
 			fieldsDbTypes = new string[n];
 			for (int ii = 0; ii < n; ii++)
 			{

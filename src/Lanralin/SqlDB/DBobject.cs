@@ -53,7 +53,7 @@ namespace Lanralin.SqlDB
 		public override bool Equals(object obj)
     	{
       		// Throws NullReferenceException when this wraps null.
-      		return ((obj is DBobject) && this.val.Equals(((DBobject)obj).val)) ? true : false;
+      		return (obj is DBobject) && this.val.Equals(((DBobject)obj).val);
     	}
 
     	public override int GetHashCode()
@@ -62,7 +62,7 @@ namespace Lanralin.SqlDB
     	}
     	public override string ToString()
     	{
-    		if (val == null) return (string)null;
+    		if (val == null) return null;
     		return val.ToString();
     	}
 	}

@@ -107,7 +107,7 @@ namespace Lanralin.SqlDB
             }
             set
             {
-                this[field] = (value == n) ? null : (object)value;
+                this[field] = (value == n) ? null : value;
             }
         }
 
