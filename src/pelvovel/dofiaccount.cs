@@ -298,7 +298,6 @@ namespace pelvovel {
         /// are ignored.
         /// </summary>
         Table GetAccountTable(RecordMonitor m, out string entryZ) {
-            long entryId = m.ValuesI["Id"].To<long>();
             entryZ = m.ValuesI["EntryKindZ"].To<string>();
             if (entryZ  == (rx)(rx_i)"^trade$") return trades;
             if (entryZ  == (rx)(rx_i)"^order$") return orders;

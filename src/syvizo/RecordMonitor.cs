@@ -56,10 +56,10 @@ namespace syvizo {
         /// "-missing-info-"; a non-DateTime value throws.
         /// </summary>
         public string TimeInfo { get {
-                object[] o = new object[4];
+                object[] o = new object[infoTags.Length];
                 var ti=ValuesI;
                 var sb = new StringBuilder();
-                for (int i = 0; i < 4; i++) {
+                for (int i = 0; i < infoTags.Length; i++) {
                     if (!ti.TryGetValue(infoTags[i], out o[i]))
                         return "-missing-info-";
                     if (i == 0)
